@@ -226,5 +226,11 @@ namespace InstallUpgradeHelper.Tests
             Assert.True(Directory.Exists(folder));
             Assert.Contains("Creating folder [" + folder + "]", File.ReadAllText(@"C:\InstallUpgrade.log."));
         }
+
+        [Fact]
+        public void GetLicenseStatus_ReachesTheNativeLibrary()
+        {
+            new Xdbmgr().GetLicenseStatus("IUH");
+        }
     }
 }
