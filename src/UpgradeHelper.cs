@@ -291,14 +291,15 @@ namespace InstallUpgradeHelper
                             try
                             {
                                 // Copy and delete failures are only logged, so one locked file
-                                // does not stop the others; the source is deleted even when its
-                                // copy failed.
+                                // does not stop the others; a file whose copy failed stays in
+                                // the legacy folder.
                                 File.Copy(dbBackupFilePath, dbBackupFileCopyPath, false);
                             }
                             catch (Exception e)
                             {
                                 LogMsg(string.Format("Exception [{0}] while trying to move the database backup file [{1}] to location [{2}].  Another application may still be using this file.",
                                     e.Message, dbBackupFilePath, dbBackupFileCopyPath));
+                                continue;
                             }
 
                             try

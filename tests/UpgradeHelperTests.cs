@@ -167,6 +167,17 @@ namespace InstallUpgradeHelper.Tests
         }
 
         [Fact]
+        public void UpgradeDBBackupFiles_KeepsLegacyBackupWhenBackupFolderIsMissing()
+        {
+            var legacy = Path.Combine(_root, "legacyBackup");
+            var backup = WriteFile(legacy, "Site.bak");
+
+            Assert.True(_helper.UpgradeDBBackupFiles(legacy, Instance));
+
+            Assert.True(File.Exists(backup));
+        }
+
+        [Fact]
         public void UpgradeDB_CopiesDataFilesAndWritesMarker()
         {
             var legacy = Path.Combine(_root, "legacyData");
