@@ -23,7 +23,7 @@ namespace InstallUpgradeHelper
             }
 
             int keyLine, sectionEnd;
-            FindKey(new List<string>(File.ReadAllLines(file, FileEncoding)), section, key, out keyLine, out sectionEnd);
+            FindKey(File.ReadAllLines(file, FileEncoding), section, key, out keyLine, out sectionEnd);
             return keyLine >= 0;
         }
 
@@ -59,7 +59,7 @@ namespace InstallUpgradeHelper
         /// keyLine is the index of the key's line in the section, else -1; sectionEnd is the index
         /// after the section's last non-blank line, else -1 when the section is missing.
         /// </summary>
-        private static void FindKey(List<string> lines, string section, string key, out int keyLine, out int sectionEnd)
+        private static void FindKey(IList<string> lines, string section, string key, out int keyLine, out int sectionEnd)
         {
             keyLine = -1;
             sectionEnd = -1;
