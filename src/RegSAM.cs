@@ -1,8 +1,5 @@
 namespace InstallUpgradeHelper
 {
-    using Microsoft.Win32.SafeHandles;
-    using InstallUpgradeHelper;
-
     /// <summary>
     /// Flag values for registry access masks; WOW6432Key and WOW6464Key choose the 32-bit or 64-bit
     /// registry view.
