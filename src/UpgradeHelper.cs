@@ -414,7 +414,7 @@ namespace InstallUpgradeHelper
                 Console.Out.WriteLine(strMessage);
                 // The log is appended to a fixed file on the C: drive; any write failure is only
                 // echoed to the console so logging never throws.
-                var file = new System.IO.StreamWriter("C:\\InstallUpgrade.log.", true);
+                var file = new StreamWriter("C:\\InstallUpgrade.log.", true);
                 file.WriteLine(strMessage);
                 file.Close();
             }
